@@ -2,13 +2,14 @@
 // open, it requests the address the dialog navigates to (Facebook's host replaced by FACEBOOK_URL) without
 // following the redirect, and raises the dialog's Navigated event with the address it was sent on to.
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Reflection;
 using System.Windows.Forms;
 
 public static class Browser
 {
-	private static Form _seen;
+	private static readonly HashSet<Form> seen = new HashSet<Form>();
 
 	// Start it on the thread that then calls login() or AccountLogut(); its ticks run in the dialog's loop.
 	public static Timer Start()
@@ -18,11 +19,11 @@ public static class Browser
 		{
 			foreach (Form form in Application.OpenForms)
 			{
-				if (form.GetType().Name != "FacebookLoginDialog" || form == _seen)
+				// A dialog once shown stays in OpenForms after it closes, so each is followed once, when it shows.
+				if (form.GetType().Name != "FacebookLoginDialog" || !form.Visible || !seen.Add(form))
 				{
 					continue;
 				}
-				_seen = form;
 				var url = Field(form, "_loginUrl").ToString();
 				var server = Environment.GetEnvironmentVariable("FACEBOOK_URL");
 				if (server != null && url.StartsWith("https://www.facebook.com"))
