@@ -95,11 +95,8 @@ namespace FacebookUtil
                 {
                     var groupItem = groupData [i] as JsonObject;
                     var name = groupItem ["name"] as String;
-                    // Dictionary.Add throws on a duplicate key, so calling this twice in one
-                    // session, or having two groups with the same name, raises ArgumentException,
-                    // which the catch below does not handle.
-                    _postList.Add(name, "GROUP");
-                    _groupList.Add(name, groupItem ["id"] as String);
+                    _postList[name] = "GROUP";
+                    _groupList[name] = groupItem ["id"] as String;
                 }
                 // The count covers groups only, not the three audience entries.
                 return _groupList.Count;
@@ -193,8 +190,8 @@ namespace FacebookUtil
 
             isTaskResult = TASK_NOTFINISH;
 
-            // The result id is worked out here from the endpoint used: the comments call sets the
-            // literal text "id", the photo upload reads post_id, and a feed post reads id.
+            // The result id is worked out here from the endpoint used: the photo upload reads post_id,
+            // and a comment or a feed post reads id.
             fb.PostCompleted += (o, e) =>
             {
                 if (! e.Cancelled) 
@@ -208,7 +205,7 @@ namespace FacebookUtil
                     {
                         if(postId != null) 
                         {
-                            path = "id";
+                            path = ((dynamic)e.GetResultData()).id;
                         }
                         else if(filePath != null && filePath != String.Empty) 
                         {
@@ -304,7 +301,7 @@ namespace FacebookUtil
                     {
                         if(postId != null) 
                         {
-                            path = "id";
+                            path = ((dynamic)e.GetResultData()).id;
                         }
                         else if(filePath != null && filePath != String.Empty) 
                         {

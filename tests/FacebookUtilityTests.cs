@@ -81,6 +81,7 @@ public class FacebookUtilityTests : IClassFixture<ServerFixture>
 		Assert.Equal(-1, new FacebookUtility().getGroupList());
 		var facebook = SignedIn();
 		Assert.Equal(2, facebook.getGroupList());
+		Assert.Equal(2, facebook.getGroupList());
 		Assert.Equal("Photo club", facebook.getGroupName(0));
 		Assert.Equal("Travel", facebook.getGroupName(1));
 		Assert.Null(facebook.getGroupName(2));
@@ -103,6 +104,8 @@ public class FacebookUtilityTests : IClassFixture<ServerFixture>
 		Assert.Equal(Path.GetFileName(photo), post.FileName);
 		Assert.Contains("SELF", post.Privacy);
 
+		var comment = facebook.postWall("Nice", FacebookUtility.POST_ALL, id);
+		Assert.Equal(id, server.Posts.Single(p => p.Id == comment).Where);
 		Assert.Equal("", facebook.postWall("Hello", 3, null));
 	}
 
@@ -118,6 +121,8 @@ public class FacebookUtilityTests : IClassFixture<ServerFixture>
 		var post = server.Posts.Single(p => p.Id == id);
 		Assert.Equal(group, post.Where);
 		Assert.Equal(300, post.Size);
+		var comment = facebook.postGroup("Nice", "Travel", id);
+		Assert.Equal(id, server.Posts.Single(p => p.Id == comment).Where);
 		Assert.Equal("", facebook.postGroup("Hello", "travel", null));
 	}
 
