@@ -60,6 +60,7 @@ namespace FacebookUtil
             fbDialog.ShowDialog();
 
             takeLoggedInAction(fbDialog);
+            fbDialog.Dispose();
         }
 
         /**
@@ -152,6 +153,7 @@ namespace FacebookUtil
             // the local token is dropped.
             FacebookLoginDialog fbDialog = new FacebookLoginDialog(_APIKey,_accessToken);
             fbDialog.ShowDialog();
+            fbDialog.Dispose();
             logout();
             return true;
         }
