@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Facebook;
 
 namespace FacebookUtil
 {
-	[System.Runtime.InteropServices.ComVisibleAttribute(true)]
-	[System.Runtime.InteropServices.ClassInterfaceAttribute(System.Runtime.InteropServices.ClassInterfaceType.AutoDispatch)]
+	[ComVisible(true)]
+	[ClassInterface(ClassInterfaceType.AutoDispatch)]
 	internal class FacebookLoginDialog : Form
 	{
         private const string permissions = "publish_stream,user_photos,offline_access,user_groups";
@@ -121,12 +122,12 @@ namespace FacebookUtil
 			var oauth = new FacebookOAuthClient { AppId = appId };
 			// The token response type asks for the access token to come back in the redirect
 			// instead of a code.
-			IDictionary<string, object> dictionary = new Dictionary<string, object> { { "response_type", "token" } };
+			IDictionary<string, object> parameters = new Dictionary<string, object> { { "response_type", "token" } };
 			if (!String.IsNullOrEmpty(permissions))
 			{
-				dictionary["scope"] = permissions;
+				parameters["scope"] = permissions;
 			}
-			_loginUrl = oauth.GetLoginUrl(dictionary);
+			_loginUrl = oauth.GetLoginUrl(parameters);
 
 			return _loginUrl;
 			
