@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Facebook;
 using System.Dynamic;
-using System.Windows.Forms.VisualStyles;
 
 namespace FacebookUtil
 {
@@ -251,8 +250,8 @@ namespace FacebookUtil
                 fbmo.FileName = Path.GetFileName(filePath);
 
                 // The content type is always set to image/jpeg, whatever the file's actual format.
-                var pngData = File.ReadAllBytes(filePath);
-                fbmo.SetValue(pngData);
+                var imageData = File.ReadAllBytes(filePath);
+                fbmo.SetValue(imageData);
 
                 obj.source = fbmo;
                 fb.PostAsync("me/photos", obj);
@@ -346,8 +345,8 @@ namespace FacebookUtil
                     fbmo.ContentType = "image/jpeg";
                     fbmo.FileName = Path.GetFileName(filePath);
 
-                    var pngData = File.ReadAllBytes(filePath);
-                    fbmo.SetValue(pngData);
+                    var imageData = File.ReadAllBytes(filePath);
+                    fbmo.SetValue(imageData);
 
                     obj.source = fbmo;
                     fb.PostAsync(groupKey + "/photos",obj);
